@@ -188,9 +188,9 @@ namespace Selvotro
         public void OnChanged(Rectangle r)
         {
             // The dirty rectangle is widened by 40 pixels and its height doubled before
-            // invalidating, so an update of 100x20 at (10,50) repaints 140x40 from the same
-            // corner. Since the bitmap is drawn offset_Y lower than the server's coordinates, the
-            // extra height also covers rows pushed below the toolbar.
+            // invalidating, so an update of 100x20 at (10,50) repaints 140x40. It is moved by the
+            // offsets first, since the bitmap is drawn below the toolbar.
+            r.Offset(offset_X, offset_Y);
             r.Width = r.Width + 40; r.Height = r.Height * 2;
             Invalidate(r, false);
         }
@@ -298,7 +298,7 @@ namespace Selvotro
                 Bmpfilename = Bmpfilename.Replace(" AM", "");
                 Bmpfilename = Bmpfilename.Replace(" PM", "");
 
-                bmpFrameBuffer.Save(Path.Combine(ScreenCapturePath, Bmpfilename));
+                bmpFrameBuffer.Save(Path.Combine(ScreenCapturePath, Bmpfilename), ImageFormat.Bmp);
                 MessageBox.Show("Image saved as " + Bmpfilename, "Screen Capture", MessageBoxButtons.OK);
 
                 Cursor = Cursors.Default;
@@ -453,7 +453,7 @@ namespace Selvotro
 
             // KeyPreview is on, so this handler runs for every key before KeyPress. Keys it does
             // not map return false and are left to KeyPress.
-            TranslateKeyto_VNC_XK_Key(keyCode);            
+            e.SuppressKeyPress = TranslateKeyto_VNC_XK_Key(keyCode);
         }
 
         private bool TranslateKeyto_VNC_XK_Key(Keys keyCode)
