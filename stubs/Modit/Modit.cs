@@ -181,6 +181,8 @@ namespace Selvotro.Stubs
             lock (sendLock)
             {
                 Rectangle r = Rectangle.Intersect(new Rectangle(x - 4, y - 4, 9, 9), new Rectangle(0, 0, Width, Height));
+                if (r.IsEmpty)
+                    return;
                 for (int row = r.Top; row < r.Bottom; row++)
                     Array.Clear(screen, row * Width + r.Left, r.Width);
                 dirty = dirty.IsEmpty ? r : Rectangle.Union(dirty, r);
