@@ -53,9 +53,9 @@ namespace Selvotro.Tests
         }
 
         // Starts the program and waits until the device shows in its window.
-        private void Start(bool host, params string[] args)
+        private void Start(params string[] args)
         {
-            Run(host, args);
+            Run(false, args);
             window = Window("Selvotro ProVIS 6");
             Assert.True(ConnTests.WaitFor(() => Pixel(64, 400) == Color.Red.ToArgb()));
         }
@@ -116,7 +116,7 @@ namespace Selvotro.Tests
         [Fact]
         public void Job1ConnectsToTheAddressGivenAndRecordsIt()
         {
-            Start(false, Address);
+            Start(Address);
             Assert.Contains("127.0.0.1::" + device.Port, File.ReadAllText(Path.Combine(folder, "ConnHistory.xml")));
 
             program.Kill();
@@ -148,7 +148,7 @@ namespace Selvotro.Tests
         [Fact]
         public void Job3ShowsTheDevicesScreenBelowTheToolbar()
         {
-            Start(false, Address);
+            Start(Address);
             Assert.Equal(Color.Lime.ToArgb(), Pixel(192, 400));
             Assert.Equal(Color.Blue.ToArgb(), Pixel(320, 780));
             Assert.NotEqual(Color.Red.ToArgb(), Pixel(64, 10));
@@ -157,7 +157,7 @@ namespace Selvotro.Tests
         [Fact]
         public void Job4TypedKeysReachTheDeviceDownThenUp()
         {
-            Start(false, Address);
+            Start(Address);
             Keys(window, "a 1 period BackSpace Return Tab Escape Left Home Next Delete F12");
             string[] keys = { "61", "31", "2e", "ff08", "ff0d", "ff09", "ff1b", "ff51", "ff50", "ff56", "ffff", "ffc9" };
             string expected = String.Concat(keys.Select(k => "key down " + k + "\nkey up " + k + "\n"));
@@ -167,12 +167,12 @@ namespace Selvotro.Tests
         [Fact]
         public void Job5ClicksReachTheDeviceUnderThePointerOnlyWithMouse()
         {
-            Start(false, Address);
+            Start(Address);
             Click(window, 200, 300);
             Assert.DoesNotContain("pointer", Log);
             program.Kill();
 
-            Start(false, Address, "mouse");
+            Start(Address, "mouse");
             Click(window, 200, 300);
             Assert.Contains("pointer 200 ", Log);
             // The device marks the press where it got it; the mark shows under the pointer.
@@ -182,7 +182,7 @@ namespace Selvotro.Tests
         [Fact]
         public void Job5MaintenanceAlertHoldsClicksOnALostConnection()
         {
-            Start(false, Address, "mouse");
+            Start(Address, "mouse");
             device.Send(new byte[] { (byte)RfbSrvMsgType.MsgTypeAlertMode, 1 });
             Thread.Sleep(300);
             device.Stop();
@@ -195,7 +195,7 @@ namespace Selvotro.Tests
         [Fact]
         public void Job6AboutBoxOpensAndCloses()
         {
-            Start(false, Address);
+            Start(Address);
             Click(window, 16, 13);
             Keys(Window("About Selvotro ProVIS 6"), "Return");
             Thread.Sleep(500);
@@ -205,7 +205,7 @@ namespace Selvotro.Tests
         [Fact]
         public void Job7SnapshotSavesTheScreenAsABitmap()
         {
-            Start(false, Address);
+            Start(Address);
             string folderOfShots = Path.Combine(Bin, "screencapture");
             DateTime before = DateTime.Now.AddSeconds(-1);
             Click(window, 40, 13);
@@ -222,7 +222,7 @@ namespace Selvotro.Tests
         [Fact]
         public void Job8FileTransferShowsItsProgressUntilDone()
         {
-            Start(false, Address);
+            Start(Address);
             int button = Pixel(62, 13);
             Click(window, 62, 13);
             Thread.Sleep(1000);
@@ -275,7 +275,7 @@ namespace Selvotro.Tests
         [Fact]
         public void Job11AFailedWriteBlanksTheScreen()
         {
-            Start(false, Address, "mouse");
+            Start(Address, "mouse");
             device.Stop();
             Thread.Sleep(500);
             Click(window, 200, 300);
