@@ -68,8 +68,8 @@ namespace Selvotro
         private static int offset_Y = 0;
 
         private System.Windows.Forms.Timer FileDownloadTimer;
-        private Boolean downloading_flag = false;
-        private int percent_complete = 0;
+        private volatile Boolean downloading_flag = false;
+        private volatile int percent_complete = 0;
 
         /// <summary>
         /// The field initializer runs before Load, so this rectangle uses offsets of 0, not the
@@ -109,10 +109,9 @@ namespace Selvotro
             // the toolbar.
             offset_Y = toolStrip1.Height;
 
-            // The window is sized to fit the 1024x768 frame plus the toolbar, with 20 and 8 pixels
-            // left for the borders.
-            Height = (768 + toolStrip1.Height) +20;
-            Width = 1024 + 8;            
+            // The client area is sized to hold the 1024x768 frame plus the toolbar, whatever the
+            // borders and title bar take.
+            ClientSize = new Size(1024, 768 + toolStrip1.Height);
 
             sw = new StreamWriter(Path.Combine(execPath, "ProVIS6.txt"));
             #endregion
@@ -152,9 +151,9 @@ namespace Selvotro
                     if (rslt != System.Windows.Forms.DialogResult.OK)
                     {
                         ResetMenus();
-                        // Cancelling closes the form, but the code below still runs before the
-                        // close takes effect.
+                        // Cancelling closes the form and connects to nothing.
                         this.Close();
+                        return;
                     }
                 }
 
@@ -237,7 +236,8 @@ namespace Selvotro
         private void BlackoutRFB(bool AttemptReconnect)
         {
             // A new bitmap replaces the old one, and Format32bppRgb starts all black, so the last
-            // remote image is cleared.
+            // remote image is cleared. The caller has stopped the connection that drew the old one.
+            bmpFrameBuffer.Dispose();
             bmpFrameBuffer = new Bitmap(1024, 768, PixelFormat.Format32bppRgb);
             Invalidate();            
             
@@ -303,8 +303,10 @@ namespace Selvotro
 
                 Cursor = Cursors.Default;
             }
-            catch
+            catch (Exception ex)
             {
+                Cursor = Cursors.Default;
+                MessageBox.Show("Image not saved: " + ex.Message, "Screen Capture", MessageBoxButtons.OK);
             }
         }
 
@@ -647,11 +649,15 @@ namespace Selvotro
 
             Cursor = Cursors.WaitCursor;
 
-            // Closing blocks the UI thread until OnFileTransferUpdate reports 100. Timer ticks and
-            // repaints do not run during this wait.
-            while (downloading_flag)
+            // Closing blocks the UI thread until OnFileTransferUpdate reports 100, the connection
+            // drops or no new progress comes for 30 s. Timer ticks and repaints do not run during
+            // this wait.
+            int lastPercent = -1, idleSeconds = 0;
+            while (downloading_flag && conn.IsConected && idleSeconds < 30)
             {
                 Thread.Sleep(1000);
+                idleSeconds = (percent_complete == lastPercent) ? idleSeconds + 1 : 0;
+                lastPercent = percent_complete;
             }
             conn.Stop();
             // The pause gives the connection time to stop before the log file is closed.

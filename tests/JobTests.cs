@@ -33,7 +33,7 @@ namespace Selvotro.Tests
         public void Dispose()
         {
             if (program != null && !program.HasExited)
-                program.Kill();
+                Kill();
             device.Stop();
         }
 
@@ -106,6 +106,13 @@ namespace Selvotro.Tests
             }
         }
 
+        // Waits for the end too, so that the next window looked for is not this one's.
+        private void Kill()
+        {
+            program.Kill();
+            program.WaitForExit();
+        }
+
         private bool Exits()
         {
             return program.WaitForExit(15000);
@@ -119,7 +126,7 @@ namespace Selvotro.Tests
             Start(Address);
             Assert.Contains("127.0.0.1::" + device.Port, File.ReadAllText(Path.Combine(folder, "ConnHistory.xml")));
 
-            program.Kill();
+            Kill();
             Run(false, "127.0.0.1:59x1");
             Assert.True(Exits());
             device.Stop();
@@ -151,6 +158,8 @@ namespace Selvotro.Tests
             Start(Address);
             Assert.Equal(Color.Lime.ToArgb(), Pixel(192, 400));
             Assert.Equal(Color.Blue.ToArgb(), Pixel(320, 780));
+            // The frame's last row shows whole at its bottom right.
+            Assert.Equal(Color.Gray.ToArgb(), Pixel(1020, 27 + 767));
             Assert.NotEqual(Color.Red.ToArgb(), Pixel(64, 10));
         }
 
@@ -170,7 +179,7 @@ namespace Selvotro.Tests
             Start(Address);
             Click(window, 200, 300);
             Assert.DoesNotContain("pointer", Log);
-            program.Kill();
+            Kill();
 
             Start(Address, "mouse");
             Click(window, 200, 300);
@@ -270,6 +279,13 @@ namespace Selvotro.Tests
             // The device takes three seconds to report 100.
             Assert.True(watch.ElapsedMilliseconds > 2500);
             Assert.True(ConnTests.WaitFor(() => Log.Contains("viewer left")));
+
+            // A device lost during the transfer never reports 100; closing must not wait for it.
+            Run(true, Address, "exit");
+            Assert.True(ConnTests.WaitFor(() => Log.Contains("file transfer")));
+            Thread.Sleep(1000);
+            device.Stop();
+            Assert.True(Exits());
         }
 
         [Fact]
