@@ -23,8 +23,8 @@ namespace Selvotro
         public delegate void FileUploadUpdateEventHandler(int percent);
         public delegate void AlertModeEventHandler(bool flag);
 
-        // Raised on the reader thread: FormClosing blocks the UI thread until a transfer
-        // reports 100, so a posted event would never arrive.
+        // Raised on the reader thread: FormClosing blocks the UI thread while a transfer runs,
+        // so a posted event would never arrive.
         public event IsPaintingUpdateEventHandler IsPainting;
         public event ScreenUpdateEventHandler ScreenUpdate;
         public event FileUploadUpdateEventHandler FileTransferUpdate;

@@ -49,7 +49,6 @@ namespace Selvotro.Tests
         [Fact]
         public void ALostDeviceEndsTheConnectionAndWritesThrow()
         {
-            new Conn().Stop();
             Bitmap bmp = new Bitmap(1024, 768, PixelFormat.Format32bppRgb);
             conn.Run(ref bmp);
             device.Stop();
