@@ -141,11 +141,9 @@ namespace Selvotro
                 else
                 {
                     // Let the user pick who to connect to and how to connect.
-                    DialogResult rslt = (DialogResult)System.Windows.Forms.DialogResult.None;
-
                     DlgConnectOptions dlg = new DlgConnectOptions(conn);
 
-                    rslt = (DialogResult)dlg.ShowDialog();
+                    DialogResult rslt = dlg.ShowDialog();
                     dlg.Dispose();
 
                     if (rslt != System.Windows.Forms.DialogResult.OK)
@@ -346,11 +344,9 @@ namespace Selvotro
             // A null EventArgs makes this method do nothing.
             if (e != null)
             {
-                DialogResult rslt = (DialogResult)System.Windows.Forms.DialogResult.None;
-
                 DlgConnectOptions dlg = new DlgConnectOptions(conn);
 
-                rslt = (DialogResult)dlg.ShowDialog();
+                DialogResult rslt = dlg.ShowDialog();
 
                 if (rslt == DialogResult.OK)
                 {
@@ -446,16 +442,9 @@ namespace Selvotro
 
         private void Pro6Remote_KeyDown(object sender, KeyEventArgs e)
         {
-            bool alt = e.Alt;
-            Keys keyCode = e.KeyCode;
-            Keys keyData = e.KeyData;
-            int keyValue = e.KeyValue;
-            Keys keyb = e.Modifiers;
-            bool shift = e.Shift;
-
             // KeyPreview is on, so this handler runs for every key before KeyPress. Keys it does
             // not map return false and are left to KeyPress.
-            e.SuppressKeyPress = TranslateKeyto_VNC_XK_Key(keyCode);
+            e.SuppressKeyPress = TranslateKeyto_VNC_XK_Key(e.KeyCode);
         }
 
         private bool TranslateKeyto_VNC_XK_Key(Keys keyCode)
@@ -574,7 +563,6 @@ namespace Selvotro
         private void button_Click(object sender, EventArgs e)
         {
             Button bt = (Button)sender;
-            uint KeyVAl = 0;
             if (bt.Tag == null) return;
             // Tag must hold an integer string, or Convert throws. 13 is sent as the Return keysym
             // 0xFF0D, and zero or negative values send nothing.
