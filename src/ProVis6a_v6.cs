@@ -567,7 +567,7 @@ namespace Selvotro
             // Tag must hold an integer string, or Convert throws. 13 is sent as the Return keysym
             // 0xFF0D, and zero or negative values send nothing.
             int val = Convert.ToInt32(bt.Tag.ToString());
-            if (val == 13) val = 0xff0D;
+            if (val == 13) val = (int)EnterKey;
 
             if (val > 0)
             {
