@@ -14,7 +14,7 @@ namespace Selvotro.Tests
     /// Runs the built program as a user does, against the device stand-in, on the X display that
     /// xvfb-run gives, and types and clicks into it with xdotool.
     /// </summary>
-    public class JobTests : IDisposable
+    public class ViewerTests : IDisposable
     {
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -23,7 +23,7 @@ namespace Selvotro.Tests
         private Process program;
         private string window;
 
-        public JobTests()
+        public ViewerTests()
         {
             Directory.CreateDirectory(folder);
             device.Out = TextWriter.Synchronized(log);
@@ -121,7 +121,7 @@ namespace Selvotro.Tests
         #endregion
 
         [Fact]
-        public void Job1ConnectsToTheAddressGivenAndRecordsIt()
+        public void ConnectsToTheAddressGivenAndRecordsIt()
         {
             Start(Address);
             Assert.Contains("127.0.0.1::" + device.Port, File.ReadAllText(Path.Combine(folder, "ConnHistory.xml")));
@@ -135,7 +135,7 @@ namespace Selvotro.Tests
         }
 
         [Fact]
-        public void Job2DialogRefusesAnEmptyFieldThenConnects()
+        public void DialogRefusesAnEmptyFieldThenConnects()
         {
             Run(false);
             Keys(Window("Connect to a Device"), "Escape");
@@ -153,7 +153,7 @@ namespace Selvotro.Tests
         }
 
         [Fact]
-        public void Job3ShowsTheDevicesScreenBelowTheToolbar()
+        public void ShowsTheDevicesScreenBelowTheToolbar()
         {
             Start(Address);
             Assert.Equal(Color.Lime.ToArgb(), Pixel(192, 400));
@@ -164,7 +164,7 @@ namespace Selvotro.Tests
         }
 
         [Fact]
-        public void Job4TypedKeysReachTheDeviceDownThenUp()
+        public void TypedKeysReachTheDeviceDownThenUp()
         {
             Start(Address);
             Keys(window, "a 1 period BackSpace Return Tab Escape Left Home Next Delete F12");
@@ -174,7 +174,7 @@ namespace Selvotro.Tests
         }
 
         [Fact]
-        public void Job5ClicksReachTheDeviceUnderThePointerOnlyWithMouse()
+        public void ClicksReachTheDeviceUnderThePointerOnlyWithMouse()
         {
             Start(Address);
             Click(window, 200, 300);
@@ -189,7 +189,7 @@ namespace Selvotro.Tests
         }
 
         [Fact]
-        public void Job5MaintenanceAlertHoldsClicksOnALostConnection()
+        public void MaintenanceAlertHoldsClicksOnALostConnection()
         {
             Start(Address, "mouse");
             device.Send(new byte[] { (byte)RfbSrvMsgType.MsgTypeAlertMode, 1 });
@@ -202,7 +202,7 @@ namespace Selvotro.Tests
         }
 
         [Fact]
-        public void Job6AboutBoxOpensAndCloses()
+        public void AboutBoxOpensAndCloses()
         {
             Start(Address);
             Click(window, 16, 13);
@@ -212,7 +212,7 @@ namespace Selvotro.Tests
         }
 
         [Fact]
-        public void Job7SnapshotSavesTheScreenAsABitmap()
+        public void SnapshotSavesTheScreenAsABitmap()
         {
             Start(Address);
             string folderOfShots = Path.Combine(Bin, "screencapture");
@@ -229,7 +229,7 @@ namespace Selvotro.Tests
         }
 
         [Fact]
-        public void Job8FileTransferShowsItsProgressUntilDone()
+        public void FileTransferShowsItsProgressUntilDone()
         {
             Start(Address);
             int button = Pixel(62, 13);
@@ -244,7 +244,7 @@ namespace Selvotro.Tests
         }
 
         [Fact]
-        public void Job9NewConnectionSwitchesToTheChosenDevice()
+        public void NewConnectionSwitchesToTheChosenDevice()
         {
             Modit other = new Modit(0);
             StringWriter otherLog = new StringWriter();
@@ -270,7 +270,7 @@ namespace Selvotro.Tests
         }
 
         [Fact]
-        public void Job10ClosingWaitsForTheTransferThenStops()
+        public void ClosingWaitsForTheTransferThenStops()
         {
             Run(true, Address, "exit");
             Assert.True(ConnTests.WaitFor(() => Log.Contains("file transfer")));
@@ -289,7 +289,7 @@ namespace Selvotro.Tests
         }
 
         [Fact]
-        public void Job11AFailedWriteBlanksTheScreen()
+        public void AFailedWriteBlanksTheScreen()
         {
             Start(Address, "mouse");
             device.Stop();
