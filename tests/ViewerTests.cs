@@ -124,7 +124,7 @@ namespace Selvotro.Tests
         public void ConnectsToTheAddressGivenAndRecordsIt()
         {
             Start(Address);
-            Assert.Contains("127.0.0.1::" + device.Port, File.ReadAllText(Path.Combine(folder, "ConnHistory.xml")));
+            Assert.Contains("127.0.0.1::" + device.Port, File.ReadAllText(Path.Combine(folder, Helper.HistoryFilename)));
 
             Kill();
             Run(false, "127.0.0.1:59x1");
@@ -149,7 +149,7 @@ namespace Selvotro.Tests
             Xdo("type " + Address);
             Keys(dlg, "Return");
             Assert.True(ConnTests.WaitFor(() => Log.Contains("viewer connected")));
-            Assert.Contains("127.0.0.1::" + device.Port, File.ReadAllText(Path.Combine(folder, "ConnHistory.xml")));
+            Assert.Contains("127.0.0.1::" + device.Port, File.ReadAllText(Path.Combine(folder, Helper.HistoryFilename)));
         }
 
         [Fact]
