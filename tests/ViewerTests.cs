@@ -281,8 +281,10 @@ namespace Selvotro.Tests
             Assert.True(ConnTests.WaitFor(() => Log.Contains("viewer left")));
 
             // A device lost during the transfer never reports 100; closing must not wait for it.
+            // The first run's request is already logged, so only a later one counts.
+            int seen = Log.Length;
             Run(true, Address, "exit");
-            Assert.True(ConnTests.WaitFor(() => Log.Contains("file transfer")));
+            Assert.True(ConnTests.WaitFor(() => Log.IndexOf("file transfer", seen) >= 0));
             Thread.Sleep(1000);
             device.Stop();
             Assert.True(Exits());
